@@ -181,7 +181,7 @@ namespace ValheimOptimization
         {
             try
             {
-                _harmony.PatchAll(patchType);
+                _harmony.CreateClassProcessor(patchType).Patch();
                 Log.LogInfo("补丁 [" + patchType.Name + "] 注入成功！");
             }
             catch (Exception ex)
@@ -193,7 +193,7 @@ namespace ValheimOptimization
         private void OnDestroy()
         {
             // Removes every patch made under this plugin's Harmony ID, the manual one included.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGuid);
         }
 
         private void Update()
@@ -879,6 +879,30 @@ namespace ValheimOptimization
                 return false;
             }
 
+            return true;
+        }
+    }
+
+    // ==================== ZdoWatcher 大船全量同步节流补丁 ====================
+    // Applied by hand in Awake, because its target lives in another mod.
+    internal static class ZdoWatcher_RequestAllSync_Throttle_Patch
+    {
+        private static readonly Dictionary<long, float> s_lastSyncTimeByPeer = new Dictionary<long, float>();
+
+        /// <summary>
+        /// The peer is the RPC's first argument, read through __args so the patch does not depend
+        /// on that parameter's name. A peer that already had a full sync within the cooldown is
+        /// dropped silently.
+        /// </summary>
+        private static bool Prefix(object[] __args)
+        {
+            if (!OptimizationPlugin.EnableRaftSyncThrottling.Value || !(__args[0] is long sender)) return true;
+            float now = Time.time;
+            if (s_lastSyncTimeByPeer.TryGetValue(sender, out float last) && now - last < OptimizationPlugin.RaftSyncCooldownSeconds.Value)
+            {
+                return false;
+            }
+            s_lastSyncTimeByPeer[sender] = now;
             return true;
         }
     }
