@@ -15,6 +15,7 @@ namespace Example
         public Terminal Chat;
         public readonly List<ZDO> Pieces = new List<ZDO>();
         public GameObject PluginObject;
+        private static readonly MethodInfo s_createObject = AccessTools.Method(typeof(ZNetScene), "CreateObject");
 
         public static World Start()
         {
@@ -29,14 +30,13 @@ namespace Example
             world.Chat = new GameObject("Chat").AddComponent<Terminal>();
 
             // A few pieces near the player, made by the scene as the game makes them.
-            MethodInfo createObject = AccessTools.Method(typeof(ZNetScene), "CreateObject");
             world.Pieces.Add(ZDOMan.instance.CreateNewZDO(new Vector3(5f, 0f, 5f), "portal_wood".GetStableHashCode()));
             world.Pieces.Add(ZDOMan.instance.CreateNewZDO(new Vector3(-3f, 0f, 4f), "bed".GetStableHashCode()));
             world.Pieces.Add(ZDOMan.instance.CreateNewZDO(new Vector3(2f, 0f, -6f), "bed".GetStableHashCode()));
             GameObject lostBed = null;
             foreach (ZDO piece in world.Pieces)
             {
-                lostBed = (GameObject)createObject.Invoke(scene, new object[] { piece });
+                lostBed = CreateObject(piece);
             }
             // The last bed's object is lost while the scene's entry for it stays, as after a raft moves.
             Object.Destroy(lostBed);
@@ -48,6 +48,12 @@ namespace Example
             world.PluginObject = new GameObject("BepInEx_Manager");
             world.PluginObject.AddComponent<OptimizationPlugin>();
             return world;
+        }
+
+        // The scene makes a ZDO's object as the game does (CreateObject is private in the game).
+        public static GameObject CreateObject(ZDO zdo)
+        {
+            return (GameObject)s_createObject.Invoke(ZNetScene.instance, new object[] { zdo });
         }
 
         private static GameObject Prefab(string name, params System.Type[] components)

@@ -1,3 +1,4 @@
+using Example;
 using System.Collections.Generic;
 using UnityEngine;
 using ValheimOptimization;
@@ -85,16 +86,16 @@ namespace Tests
         public void CreateObject_RefusesNullInvalidAndUnknownPrefabs_WithOneCountedWarningPerFifteenSeconds()
         {
             Engine.RunFrame(15f);
-            Assert.Null(CreateObject(null));
-            Assert.Null(CreateObject(new ZDO(ZDOID.None, Vector3.zero, BedHash)));
-            Assert.Null(CreateObject(ZDOMan.instance.CreateNewZDO(Vector3.zero, 0)));
-            Assert.Null(CreateObject(ZDOMan.instance.CreateNewZDO(Vector3.zero, -1)));
-            Assert.Null(CreateObject(ZDOMan.instance.CreateNewZDO(Vector3.zero, "unknown".GetStableHashCode())));
+            Assert.Null(World.CreateObject(null));
+            Assert.Null(World.CreateObject(new ZDO(ZDOID.None, Vector3.zero, BedHash)));
+            Assert.Null(World.CreateObject(ZDOMan.instance.CreateNewZDO(Vector3.zero, 0)));
+            Assert.Null(World.CreateObject(ZDOMan.instance.CreateNewZDO(Vector3.zero, -1)));
+            Assert.Null(World.CreateObject(ZDOMan.instance.CreateNewZDO(Vector3.zero, "unknown".GetStableHashCode())));
             Assert.Equal(1, Count("[系统优化-ZDO保护]"));
             Engine.RunFrame(15f);
-            Assert.Null(CreateObject(ZDOMan.instance.CreateNewZDO(Vector3.zero, 0)));
+            Assert.Null(World.CreateObject(ZDOMan.instance.CreateNewZDO(Vector3.zero, 0)));
             Assert.Contains("安全拦截了 2 个无预制件", Output);
-            Assert.NotNull(CreateObject(ZDOMan.instance.CreateNewZDO(Vector3.zero, BedHash)));
+            Assert.NotNull(World.CreateObject(ZDOMan.instance.CreateNewZDO(Vector3.zero, BedHash)));
         }
     }
 }

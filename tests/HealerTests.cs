@@ -1,3 +1,4 @@
+using Example;
 using UnityEngine;
 using Xunit;
 
@@ -38,7 +39,7 @@ namespace Tests
             ZDO onRaft = ZDOMan.instance.CreateNewZDO(new Vector3(8f, 0f, 8f), PortalHash);
             onRaft.Set("MBParentId".GetStableHashCode(), 7);
             onRaft.SetOwner(42);
-            CreateObject(onRaft);
+            World.CreateObject(onRaft);
             Engine.RunFrame(0.1f);
             Assert.Equal(ZDOMan.GetSessionID(), onRaft.GetOwner());
             Assert.Equal(42, plain.GetOwner());

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Reflection;
 using Example;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -18,7 +16,6 @@ namespace Tests
     {
         protected static readonly int BedHash = "bed".GetStableHashCode();
         protected static readonly int PortalHash = "portal_wood".GetStableHashCode();
-        private static readonly MethodInfo s_createObject = AccessTools.Method(typeof(ZNetScene), "CreateObject");
         private readonly TextWriter m_console = Console.Out;
         private readonly StringWriter m_output = new StringWriter();
         protected readonly World World;
@@ -34,11 +31,6 @@ namespace Tests
         protected int Count(string text)
         {
             return Output.Split(text).Length - 1;
-        }
-
-        protected static GameObject CreateObject(ZDO zdo)
-        {
-            return (GameObject)s_createObject.Invoke(ZNetScene.instance, new object[] { zdo });
         }
 
         public void Dispose()
