@@ -31,7 +31,7 @@ namespace UnityEngine
 
     public class Object
     {
-        private static readonly List<Object> s_live = new List<Object>();
+        internal static readonly List<Object> s_live = new List<Object>();
         private bool m_destroyed;
         public string name;
 
@@ -76,11 +76,6 @@ namespace UnityEngine
                 copy.AddComponent(component.GetType());
             }
             return copy;
-        }
-
-        internal static Object[] Live(Type type)
-        {
-            return s_live.Where(type.IsInstanceOfType).ToArray();
         }
     }
 
@@ -285,7 +280,7 @@ namespace UnityEngine
     {
         public static Object[] FindObjectsOfTypeAll(Type type)
         {
-            return Object.Live(type);
+            return Object.s_live.Where(type.IsInstanceOfType).ToArray();
         }
 
         // Nothing is loaded from disk here, so the unload only takes its frame, as an async one does.
@@ -340,7 +335,7 @@ namespace UnityEngine
         {
             Time.Advance(seconds);
             Input.s_keysDown = keysDown;
-            foreach (MonoBehaviour behaviour in Object.Live(typeof(MonoBehaviour)))
+            foreach (MonoBehaviour behaviour in Resources.FindObjectsOfTypeAll(typeof(MonoBehaviour)))
             {
                 if (behaviour && behaviour.enabled && behaviour.gameObject.activeSelf) behaviour.Send("Update");
             }
