@@ -307,8 +307,8 @@ namespace ValheimOptimization
             string summaryMsg = $"[系统优化] 深度清理完成！释放托管内存: {freedMemMB:F1} MB，回收游离对象: {freedObjects} 个（Seasonality材质清理:{seasonalityCleaned}, 大船ZDO清理:{raftZdosCleaned}, 死实例清理:{znetDeadViewsCleaned}, 唤醒幽灵建筑:{ghostRevived}）。当前活跃对象: {objectsAfter:N0}";
             Log.LogInfo(summaryMsg);
 
-            // The centre HUD message is used when available. Otherwise a shorter top-left message
-            // goes to the local player, if there is one.
+            // With notifications on, the centre HUD message is used when available. Otherwise a
+            // shorter top-left message goes to the local player, if there is one.
             if (ShowNotification.Value && MessageHud.instance != null)
             {
                 string reviveTip = ghostRevived > 0 ? $"\n<color=#00FFCC>✦ 已唤醒重塑 {ghostRevived} 个假死失联的床/传送门！</color>" : "";
@@ -319,7 +319,7 @@ namespace ValheimOptimization
 
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, hudMsg);
             }
-            else if (Player.m_localPlayer != null)
+            else if (ShowNotification.Value && Player.m_localPlayer != null)
             {
                 string reviveTip = ghostRevived > 0 ? $" | 唤醒建筑: {ghostRevived} 个" : "";
                 Player.m_localPlayer.Message(

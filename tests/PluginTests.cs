@@ -63,7 +63,7 @@ namespace Tests
         }
 
         [Fact]
-        public void DeepClean_PrunesDeadViewsAndRevivesTheGhost_ThenReportsOnTheHudOrToThePlayer()
+        public void DeepClean_PrunesDeadViewsAndRevivesTheGhost_ThenReportsOnTheHudOnlyWhenNotificationsAreOn()
         {
             World.RunSecond(KeyCode.F9);
             Assert.Contains("死实例清理:1, 唤醒幽灵建筑:1）", Output);
@@ -73,7 +73,7 @@ namespace Tests
             OptimizationPlugin.ShowNotification.Value = false;
             World.RunSecond(KeyCode.F9);
             Assert.Contains("死实例清理:0, 唤醒幽灵建筑:0）", Output);
-            Assert.Contains("[HUD TopLeft] [系统优化] 内存清理完成：释放", Output);
+            Assert.DoesNotContain("[HUD TopLeft]", Output);
         }
 
         [Fact]
