@@ -344,11 +344,3 @@ namespace UnityEngine
         }
     }
 }
-
-namespace UnityEngine.SceneManagement
-{
-    // The plugin imports this namespace without using a member of it.
-    public static class SceneManager
-    {
-    }
-}
