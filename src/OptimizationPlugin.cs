@@ -451,10 +451,9 @@ namespace ValheimOptimization
                             var keysToRemove = new List<object>();
                             foreach (System.Collections.DictionaryEntry kvp in watchersDict)
                             {
-                                object key = kvp.Key;
                                 // Only ZDOID keys are considered. A key is removed when it is
                                 // empty or when ZDOMan no longer holds that ZDO.
-                                if (key is ZDOID zid)
+                                if (kvp.Key is ZDOID zid)
                                 {
                                     if (zid.IsNone() || ZDOMan.instance.GetZDO(zid) == null)
                                     {
